@@ -13,9 +13,9 @@ namespace NationalInstruments.Skyline.TagIngestion
         public static bool IsNumericType(this DataType type)
         {
             // Only these three types count as numeric; any other DataType returns false.
-            return type == DataType.Integer ||
+            return type == DataType.Int ||
                    type == DataType.Double ||
-                   type == DataType.Long;
+                   type == DataType.UInt64;
         }
     }
 }

@@ -1,6 +1,5 @@
 using StackExchange.Redis;
 using NationalInstruments.Skyline.Shared.Helper;
-using NationalInstruments.Skyline.SkylineUtilities;
 
 namespace NationalInstruments.Skyline.TagIngestion
 {

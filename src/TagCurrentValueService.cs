@@ -4,12 +4,9 @@ using System.Diagnostics.CodeAnalysis;
 using System.Threading;
 using StackExchange.Redis;
 using NationalInstruments.Skyline.MessageBus;
-using NationalInstruments.Skyline.MessageBus.Auth;
 using NationalInstruments.Skyline.MessageBus.Interfaces;
-using NationalInstruments.Skyline.SkylineMessageLibrary;
 using NationalInstruments.Skyline.SkylineMessageLibrary.ConfigurationMessages;
 using NationalInstruments.Skyline.SkylineMessageLibrary.TagCurrentValueMessages;
-using NationalInstruments.Skyline.SkylineUtilities;
 
 namespace NationalInstruments.Skyline.TagIngestion
 {

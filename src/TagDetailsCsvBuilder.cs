@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using NationalInstruments.Skyline.SkylineMessageLibrary.TagMessageObjects;
 using System.Globalization;
 using NationalInstruments.Skyline.MessageBus.Auth;
 
@@ -150,9 +149,9 @@ namespace NationalInstruments.Skyline.TagIngestion
 		private string GetAverageValueAsString(CurrentValues currentValues, DataType tagType)
         {
 			var agg = currentValues?.Aggregates;
-			// Only these types get a mean. "G17" keeps full double precision, for example 0.1 is
+			// Only the numeric types (Double, Int, UInt64) have a mean. "G17" keeps full double precision, for example 0.1 is
 			// written as 0.10000000000000001.
-			if (tagType == DataType.Number || tagType == DataType.Boolean || tagType == DataType.Object)
+			if (tagType.IsNumericType())
 			{
 				return agg?.Avg.ToString("G17", CultureInfo.InvariantCulture) ?? string.Empty;
 			}

@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using NationalInstruments.Skyline.MessageBus;
 using NationalInstruments.Skyline.MessageBus.Auth;
-using NationalInstruments.Skyline.MessageBus.Interfaces;
 using NationalInstruments.Skyline.SkylineMessageLibrary.HttpMessages;
 using NationalInstruments.Skyline.SkylineMessageLibrary.TagMessageObjects;
 using NationalInstruments.Skyline.SkylineMessageLibrary.TagSubscriptionCommunicatorMessages;
@@ -19,9 +18,6 @@ namespace NationalInstruments.Skyline.TagIngestion
     /// </summary>
     public sealed partial class TagHttpHandler
     {
-        private readonly IAmqpServiceCommunicator _communicator;
-        private readonly ITraceLogger _logger;
-
         /// <summary>
         /// Maps the communicator's response onto the HTTP body shape. The invalid ids and the
         /// created, deleted and nonexistent tag lists are assigned, not copied, so the response

@@ -1,6 +1,5 @@
 using System;
 using NationalInstruments.Skyline.MessageBus.Interfaces;
-using NationalInstruments.Skyline.SkylineMessageLibrary.HttpMessages;
 using NationalInstruments.Skyline.SkylineUtilities.Http;
 using StackExchange.Redis;
 

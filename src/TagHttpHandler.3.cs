@@ -1,12 +1,7 @@
 using Newtonsoft.Json;
 using NationalInstruments.Skyline.MessageBus;
 using NationalInstruments.Skyline.MessageBus.Auth;
-using NationalInstruments.Skyline.MessageBus.Base;
-using NationalInstruments.Skyline.MessageBus.Interfaces;
-using NationalInstruments.Skyline.SkylineMessageLibrary;
-using NationalInstruments.Skyline.SkylineMessageLibrary.Auth;
 using NationalInstruments.Skyline.SkylineMessageLibrary.HttpMessages;
-using NationalInstruments.Skyline.SkylineMessageLibrary.PubSubMessages;
 using NationalInstruments.Skyline.SkylineMessageLibrary.TagHttpMessages;
 using NationalInstruments.Skyline.SkylineMessageLibrary.TagIngestionMessages;
 using NationalInstruments.Skyline.SkylineMessageLibrary.TagMessageObjects;
@@ -29,18 +24,6 @@ namespace NationalInstruments.Skyline.TagIngestion
 {
     public sealed partial class TagHttpHandler
     {
-        private const int Version = 2;
-
-        private readonly IAmqpServiceCommunicator _communicator;
-        private readonly ITraceLogger _logger;
-        private readonly IConnectionMultiplexer _redis;
-        private readonly int _throttlingLimit;
-
-        private readonly TracePoint _traceExpirations;
-        private readonly TracePoint _traceQueryErrors;
-
-        private readonly HttpRouter _httpRouter;
-
         /// <summary>
         /// Ages selections and removes ones that are expired
         /// </summary>
@@ -62,7 +45,7 @@ namespace NationalInstruments.Skyline.TagIngestion
 
         public TagHttpGetSelectionsResponse GetSelections(TagHttpGetSelectionsRequest request)
         {
-            if (request.AuthResult is null || request.AuthResult.Status != AuthStatus.Authorized)
+            if (request.AuthResult is null || request.AuthResult.Status != AuthResultStatus.Allowed)
             {
                 return new TagHttpGetSelectionsResponse(request, new Error(WebServicesErrorCodes.Unauthorized));
             }
@@ -73,7 +56,7 @@ namespace NationalInstruments.Skyline.TagIngestion
 
         public TagHttpGetSelectionResponse GetSelection(TagHttpGetSelectionRequest request)
         {
-            if (request.AuthResult is null || request.AuthResult.Status != AuthStatus.Authorized)
+            if (request.AuthResult is null || request.AuthResult.Status != AuthResultStatus.Allowed)
             {
                 return new TagHttpGetSelectionResponse(request, new Error(WebServicesErrorCodes.Unauthorized));
             }
@@ -87,7 +70,7 @@ namespace NationalInstruments.Skyline.TagIngestion
         public TagHttpCreateSelectionResponse CreateSelection(TagHttpCreateSelectionRequest request)
         {
             var workspace = request.Selection.Workspace ?? request.AuthResult?.DefaultWorkspace?.Id;
-            if (request.AuthResult is null || request.AuthResult.Status != AuthStatus.Authorized || workspace is null)
+            if (request.AuthResult is null || request.AuthResult.Status != AuthResultStatus.Allowed || workspace is null)
             {
                 return new TagHttpCreateSelectionResponse(request, new Error(WebServicesErrorCodes.Unauthorized));
             }
@@ -113,7 +96,7 @@ namespace NationalInstruments.Skyline.TagIngestion
         public Error UpdateSelection(TagHttpUpdateSelectionRoutedMessage request)
         {
             var workspace = request.Selection.Workspace ?? request.AuthResult?.DefaultWorkspace?.Id;
-            if (request.AuthResult is null || request.AuthResult.Status != AuthStatus.Authorized || workspace is null)
+            if (request.AuthResult is null || request.AuthResult.Status != AuthResultStatus.Allowed || workspace is null)
             {
                 return new Error(WebServicesErrorCodes.Unauthorized);
             }
@@ -140,7 +123,7 @@ namespace NationalInstruments.Skyline.TagIngestion
 
         public Error DeleteSelection(TagHttpDeleteSelectionRoutedMessage request)
         {
-            if (request.AuthResult is null || request.AuthResult.Status != AuthStatus.Authorized)
+            if (request.AuthResult is null || request.AuthResult.Status != AuthResultStatus.Allowed)
                 return new Error(WebServicesErrorCodes.Unauthorized);
 
             var selection = TagUtility.GetSelection(_redis.GetDatabase(), request.Id, request.AuthResult);

@@ -1,10 +1,7 @@
 using Newtonsoft.Json;
 using NationalInstruments.Skyline.MessageBus;
 using NationalInstruments.Skyline.MessageBus.Auth;
-using NationalInstruments.Skyline.MessageBus.Clients;
-using NationalInstruments.Skyline.MessageBus.Hosting;
 using NationalInstruments.Skyline.SkylineMessageLibrary.HttpMessages;
-using NationalInstruments.Skyline.SkylineMessageLibrary.OtherMessages;
 using NationalInstruments.Skyline.SkylineMessageLibrary.TagInfoMessages;
 using NationalInstruments.Skyline.SkylineMessageLibrary.TagMessageObjects;
 using NationalInstruments.Skyline.SkylineUtilities;
@@ -19,10 +16,8 @@ using System.Net;
 using System.Text;
 using ServiceModel = System.ServiceModel;
 using System.Diagnostics.CodeAnalysis;
-using NationalInstruments.Skyline.MessageBus.Interfaces;
 using System.IO;
 using System.Globalization;
-using NationalInstruments.Skyline.SkylineMessageLibrary.TriggerObjects;
 
 namespace NationalInstruments.Skyline.TagIngestion
 {
@@ -31,12 +26,6 @@ namespace NationalInstruments.Skyline.TagIngestion
     /// </summary>
     public sealed partial class TagHttpHandler
     {
-        private const int Version = 2;
-
-        readonly ITraceLogger _logger;
-        readonly IConnectionMultiplexer _redis;
-        readonly TracePoint _traceQueryErrors;
-
         /// <summary>
         /// Attaches current values and aggregates to each tag and orders the result by the query's
         /// OrderBy and Descending settings. It returns null on success; otherwise the out values

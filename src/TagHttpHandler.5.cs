@@ -1,4 +1,3 @@
-using NationalInstruments.Skyline.MessageBus.Interfaces;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NationalInstruments.Skyline.SkylineMessageLibrary.HttpMessages;
@@ -22,10 +21,6 @@ namespace NationalInstruments.Skyline.TagIngestion
 {
     public sealed partial class TagHttpHandler
     {
-        private const int Version = 2;
-        private readonly ITraceLogger _logger;
-        private readonly IConnectionMultiplexer _redis;
-
         /// <summary>
         /// Returns the tag definition together with its current value and statistics for a
         /// workspace given by the caller. Unlike the value-only routes, it answers 200 with null
@@ -52,7 +47,7 @@ namespace NationalInstruments.Skyline.TagIngestion
                 return HttpUtility.CreateHttpResponse(request, new Error(TagErrorCodes.NoSuchTagInWorkspace, path, workspace));
             }
 
-            var currentValues = TagUtility.GetCurrentValues(db, tag, returnNar: true);
+            var currentValues = TagUtility.GetCurrentValues(db, tag, allowStale: true);
             if (currentValues != null)
             {
                 var result = new
@@ -102,7 +97,7 @@ namespace NationalInstruments.Skyline.TagIngestion
                 return HttpUtility.CreateHttpResponse(request, new Error(TagErrorCodes.NoSuchTagInWorkspace, path, authResult.DefaultWorkspace.Id));
             }
 
-            var currentValues = TagUtility.GetCurrentValues(db, tag, returnNar: true);
+            var currentValues = TagUtility.GetCurrentValues(db, tag, allowStale: true);
             // Both GetCurrentValues and its Current value may be null. Either case ends in 204 No
             // Content rather than an error, because the tag exists but has no value yet.
             if (currentValues?.Current != null)
@@ -155,7 +150,7 @@ namespace NationalInstruments.Skyline.TagIngestion
             {
                 return HttpUtility.CreateHttpResponse(request, new Error(TagErrorCodes.NoSuchTagInWorkspace, path, workspace));
             }
-            var currentValues = TagUtility.GetCurrentValues(db, tag, returnNar: true);
+            var currentValues = TagUtility.GetCurrentValues(db, tag, allowStale: true);
 
             if (currentValues != null)
             {
@@ -192,7 +187,7 @@ namespace NationalInstruments.Skyline.TagIngestion
             {
                 return HttpUtility.CreateHttpResponse(request, new Error(TagErrorCodes.NoSuchTagInWorkspace, path, authResult.DefaultWorkspace.Id));
             }
-            var currentValues = TagUtility.GetCurrentValues(db, tag, returnNar: true);
+            var currentValues = TagUtility.GetCurrentValues(db, tag, allowStale: true);
 
             if (currentValues != null)
             {
@@ -218,7 +213,7 @@ namespace NationalInstruments.Skyline.TagIngestion
             {
                 return HttpUtility.CreateHttpResponse(request, new Error(TagErrorCodes.NoSuchTagInWorkspace, path, authResult.DefaultWorkspace.Id));
             }
-            var currentValues = TagUtility.GetCurrentValues(db, tag, returnNar: true);
+            var currentValues = TagUtility.GetCurrentValues(db, tag, allowStale: true);
 
             // The timestamp is only read when a current value exists. Otherwise the response is
             // 204 No Content.
@@ -246,7 +241,7 @@ namespace NationalInstruments.Skyline.TagIngestion
             {
                 return HttpUtility.CreateHttpResponse(request, new Error(TagErrorCodes.NoSuchTagInWorkspace, path, authResult.DefaultWorkspace.Id));
             }
-            var currentValues = TagUtility.GetCurrentValues(db, tag, returnNar: true);
+            var currentValues = TagUtility.GetCurrentValues(db, tag, allowStale: true);
 
             // Aggregates can be absent even when a current value exists. The aggregates response
             // is then 204 No Content, not an object of nulls.
@@ -281,7 +276,7 @@ namespace NationalInstruments.Skyline.TagIngestion
             {
                 return HttpUtility.CreateHttpResponse(request, new Error(TagErrorCodes.NoSuchTagInWorkspace, path, authResult.DefaultWorkspace.Id));
             }
-            var currentValues = TagUtility.GetCurrentValues(db, tag, returnNar: true);
+            var currentValues = TagUtility.GetCurrentValues(db, tag, allowStale: true);
 
             // This uses the same conversion as the full aggregates response, so min here matches
             // the minimum field there for the same API version.
@@ -309,7 +304,7 @@ namespace NationalInstruments.Skyline.TagIngestion
             {
                 return HttpUtility.CreateHttpResponse(request, new Error(TagErrorCodes.NoSuchTagInWorkspace, path, authResult.DefaultWorkspace.Id));
             }
-            var currentValues = TagUtility.GetCurrentValues(db, tag, returnNar: true);
+            var currentValues = TagUtility.GetCurrentValues(db, tag, allowStale: true);
 
             if (currentValues?.Aggregates != null)
             {
@@ -337,7 +332,7 @@ namespace NationalInstruments.Skyline.TagIngestion
             {
                 return HttpUtility.CreateHttpResponse(request, new Error(TagErrorCodes.NoSuchTagInWorkspace, path, authResult.DefaultWorkspace.Id));
             }
-            var currentValues = TagUtility.GetCurrentValues(db, tag, returnNar: true);
+            var currentValues = TagUtility.GetCurrentValues(db, tag, allowStale: true);
 
             if (currentValues?.Aggregates != null)
             {
@@ -363,7 +358,7 @@ namespace NationalInstruments.Skyline.TagIngestion
             {
                 return HttpUtility.CreateHttpResponse(request, new Error(TagErrorCodes.NoSuchTagInWorkspace, path, authResult.DefaultWorkspace.Id));
             }
-            var currentValues = TagUtility.GetCurrentValues(db, tag, returnNar: true);
+            var currentValues = TagUtility.GetCurrentValues(db, tag, allowStale: true);
 
             if (currentValues?.Aggregates != null)
             {
@@ -410,9 +405,10 @@ namespace NationalInstruments.Skyline.TagIngestion
                 Merge = true
             };
 
-            // isCreate distinguishes this path from the bulk update. Both paths report 201 Created
+            // single distinguishes this path from the bulk update: a lone per-tag error becomes the
+            // response itself. Both paths report 201 Created
             // on success.
-            return PublishCreateOrUpdateTags(request, httpCreateRequest, HttpStatusCode.Created, isCreate: true);
+            return PublishCreateOrUpdateTags(request, httpCreateRequest, HttpStatusCode.Created, single: true);
         }
 
         private HttpResponse HandleUpdateTags(HttpRequest request, RouteMatch routeMatch, AuthResult authResult)
@@ -435,9 +431,9 @@ namespace NationalInstruments.Skyline.TagIngestion
                 return HttpUtility.CreateHttpResponse(request, new Error(WebServicesErrorCodes.MalformedJsonRequestBody));
             }
 
-            // Bulk updates also answer 201 Created. Only isCreate differs from the single-tag
+            // Bulk updates also answer 201 Created. Only single differs from the single-tag
             // path.
-            return PublishCreateOrUpdateTags(request, updateRequest, HttpStatusCode.Created, isCreate: false);
+            return PublishCreateOrUpdateTags(request, updateRequest, HttpStatusCode.Created, single: false);
         }
     }
 }

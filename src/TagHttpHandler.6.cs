@@ -5,7 +5,6 @@ using System.Net;
 using NationalInstruments.Skyline.SkylineUtilities;
 using NationalInstruments.Skyline.SkylineUtilities.Auth;
 using NationalInstruments.Skyline.MessageBus;
-using NationalInstruments.Skyline.MessageBus.Interfaces;
 using NationalInstruments.Skyline.MessageBus.Auth;
 using NationalInstruments.Skyline.SkylineUtilities.Http;
 using NationalInstruments.Skyline.SkylineMessageLibrary.HttpMessages;
@@ -24,11 +23,6 @@ namespace NationalInstruments.Skyline.TagIngestion
     /// </summary>
     public sealed partial class TagHttpHandler
     {
-        private readonly IAmqpServiceCommunicator _communicator;
-        private readonly ITraceLogger _logger;
-        private readonly IConnectionMultiplexer _redis;
-        private readonly int _throttlingLimit;
-
         #region Tag Controller
 
         /// <summary>
@@ -50,7 +44,7 @@ namespace NationalInstruments.Skyline.TagIngestion
                 return HttpUtility.CreateHttpResponse(request, new Error(WebServicesErrorCodes.MalformedJsonRequestBody));
             }
 
-            if (requestedTag == null || string.IsNullOrEmpty(requestedTag.Path) || requestedTag.Type == DataType.Null)
+            if (requestedTag == null || string.IsNullOrEmpty(requestedTag.Path) || requestedTag.Type == DataType.None)
             {
                 return HttpUtility.CreateHttpResponse(request, new Error(WebServicesErrorCodes.MalformedJsonRequestBody));
             }
@@ -97,7 +91,7 @@ namespace NationalInstruments.Skyline.TagIngestion
                 return HttpUtility.CreateHttpResponse(request, new Error(WebServicesErrorCodes.MalformedJsonRequestBody));
             }
 
-            if (requestedTag == null || string.IsNullOrEmpty(requestedTag.Path) || requestedTag.Type == DataType.Null)
+            if (requestedTag == null || string.IsNullOrEmpty(requestedTag.Path) || requestedTag.Type == DataType.None)
             {
                 return HttpUtility.CreateHttpResponse(request, new Error(WebServicesErrorCodes.MalformedJsonRequestBody));
             }
@@ -144,7 +138,7 @@ namespace NationalInstruments.Skyline.TagIngestion
 
             if (requestedTag == null ||
                 string.IsNullOrEmpty(requestedTag.Path) ||
-                requestedTag.Type == DataType.Null)
+                requestedTag.Type == DataType.None)
             {
                 return
                     HttpUtility.CreateHttpResponse(request,

@@ -7,7 +7,6 @@ using Newtonsoft.Json;
 using NationalInstruments.Skyline.MessageBus;
 using NationalInstruments.Skyline.MessageBus.Auth;
 using NationalInstruments.Skyline.SkylineMessageLibrary.HttpMessages;
-using NationalInstruments.Skyline.SkylineMessageLibrary.TagMessageObjects;
 using NationalInstruments.Skyline.SkylineUtilities;
 using NationalInstruments.Skyline.SkylineUtilities.Auth;
 using NationalInstruments.Skyline.SkylineUtilities.Http;
@@ -20,11 +19,6 @@ namespace NationalInstruments.Skyline.TagIngestion
     // ReSharper disable once InconsistentNaming
     public sealed partial class TagHttpHandler
     {
-        // The current version, used to determine which version of Min/Max objects to return
-        // The version is incremented whenever a backward incompatable change is made, Jan. 2022
-        private const int Version = 2;
-        private readonly IConnectionMultiplexer _redis;
-
         /// <summary>
         /// Returns the selection itself, not its tags; the caller must be allowed to see it by
         /// GetSelection.

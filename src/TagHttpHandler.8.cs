@@ -2,18 +2,11 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NationalInstruments.Skyline.MessageBus;
 using NationalInstruments.Skyline.MessageBus.Auth;
-using NationalInstruments.Skyline.MessageBus.Extensions;
-using NationalInstruments.Skyline.MessageBus.Interfaces;
-using NationalInstruments.Skyline.MessageBus.Services;
 using NationalInstruments.Skyline.SkylineMessageLibrary.HttpMessages;
-using NationalInstruments.Skyline.SkylineMessageLibrary.Messages;
 using NationalInstruments.Skyline.SkylineMessageLibrary.TagCurrentValueMessages;
 using NationalInstruments.Skyline.SkylineMessageLibrary.TagInfoMessages;
-using NationalInstruments.Skyline.SkylineMessageLibrary.TagIngestionMessages;
-using NationalInstruments.Skyline.SkylineMessageLibrary.TagIngestionMessages.DataModels;
 using NationalInstruments.Skyline.SkylineUtilities;
 using NationalInstruments.Skyline.SkylineUtilities.Auth;
-using NationalInstruments.Skyline.SkylineUtilities.Extensions;
 using NationalInstruments.Skyline.SkylineUtilities.Http;
 using NationalInstruments.Skyline.TagIngestion.HttpRequestObjects;
 using StackExchange.Redis;
@@ -26,11 +19,6 @@ namespace NationalInstruments.Skyline.TagIngestion
 {
     public sealed partial class TagHttpHandler
     {
-        private const int Version = 2;
-        private readonly IAmqpServiceCommunicator _communicator;
-        private readonly ITraceLogger _logger;
-        private readonly IConnectionMultiplexer _redis;
-
         /// <summary>
         /// Each aggregate handler loads the selection, refreshes its expiration, queries its tags
         /// through the caller's resource checker and reads current values from the cache. Tags with

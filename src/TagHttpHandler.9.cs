@@ -4,38 +4,23 @@ namespace NationalInstruments.Skyline.TagIngestion
     using System.Collections.Generic;
     using System.Net;
     using MessageBus.Auth;
-    using MessageBus.Interfaces;
-    using SkylineMessageLibrary;
     using SkylineMessageLibrary.HttpMessages;
     using SkylineMessageLibrary.TagMessageObjects;
     using SkylineMessageLibrary.TagInfoMessages;
-    using SkylineMessageLibrary.TagIngestionMessages;
-    using SkylineMessageLibrary.TagIngestionQueries;
     using SkylineMessageLibrary.TagSubscriptionCommunicatorMessages;
-    using SkylineMessageLibrary.WorkspaceManagerMessages;
-    using SkylineMessageLibrary.WorkspaceManager.ObjectTypes;
     using SkylineUtilities;
     using SkylineUtilities.Http;
-    using SkylineUtilities.Tracing;
     using StackExchange.Redis;
-    using SkylineUtilities.Uri;
     using MessageBus;
-    using SkylineUtilities.WebServices;
     using System.Text;
-    using SkylineMessageLibrary.TagIngestionMessages.MessageExtensions;
     using Newtonsoft.Json;
     using System.Collections.Concurrent;
     using HttpRequestObjects;
-    using HistoricalTagDataQuery = SkylineMessageLibrary.TagIngestionQueries.HistoricalTagDataQuery;
     using System.Net.Http;
     using System.Linq;
 
     public sealed partial class TagHttpHandler 
     {
-        private readonly IAmqpServiceCommunicator _communicator;
-        private readonly ITraceLogger _logger;
-        private readonly IConnectionMultiplexer _redis;
-
         private HttpResponse HandleSelectionDelete(HttpRequest request, RouteMatch routeMatch, AuthResult result)
         {
             string selectionId = routeMatch.UriTemplateMatch.BoundVariables["id"];

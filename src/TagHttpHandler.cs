@@ -3,7 +3,6 @@ using Newtonsoft.Json;
 using NationalInstruments.Skyline.MessageBus;
 using NationalInstruments.Skyline.MessageBus.Interfaces;
 using NationalInstruments.Skyline.SkylineUtilities.Http;
-using NationalInstruments.Skyline.SkylineUtilities.Logging;
 using System;
 using StackExchange.Redis;
 
@@ -11,6 +10,8 @@ namespace NationalInstruments.Skyline.TagIngestion
 {
     public sealed partial class TagHttpHandler
     {
+        // The current version, used to determine which version of Min/Max objects to return
+        // The version is incremented whenever a backward incompatable change is made, Jan. 2022
         private const int Version = 2;
         private readonly IAmqpServiceCommunicator _communicator;
         private readonly ITraceLogger _logger;

@@ -43,7 +43,7 @@ namespace NationalInstruments.Skyline.TagIngestion
         /// </summary>
         public Error CreateTag(TagInfoCreateTagRoutedMessage request)
         {
-            if ((request.AuthResult == null) || (request.AuthResult.Status != AuthResultStatus.Success))
+            if ((request.AuthResult == null) || (request.AuthResult.Status != AuthResultStatus.Allowed))
             {
                 return new Error(WebServicesErrorCodes.Unauthorized);
             }
@@ -158,7 +158,7 @@ namespace NationalInstruments.Skyline.TagIngestion
             var workspace = request.Workspace ?? request.AuthResult?.DefaultWorkspace?.Id;
 
             // Validation
-            if ((request.AuthResult == null) || (request.AuthResult.Status != AuthResultStatus.Success))
+            if ((request.AuthResult == null) || (request.AuthResult.Status != AuthResultStatus.Allowed))
             { 
                 return new Error(WebServicesErrorCodes.Unauthorized); 
             }
@@ -412,7 +412,7 @@ namespace NationalInstruments.Skyline.TagIngestion
                 return new Error(TagErrorCodes.ConflictingTagTypes, oldTag.Path, oldTag.Type.ToString(), newTag.Type.ToString());
             }
 
-            if(newTag.Type == DataType.Undefined) {
+            if(newTag.Type == DataType.None) {
                 return new Error(TagErrorCodes.InvalidTagType);
             }
 
@@ -602,7 +602,7 @@ namespace NationalInstruments.Skyline.TagIngestion
             // used and the Changes flags are ignored.
             if (oldTag == null)
             {
-                if (newTag.Type == DataType.Undefined)
+                if (newTag.Type == DataType.None)
                 {
                     return new Error(TagErrorCodes.InvalidTagType);
                 }
@@ -635,7 +635,7 @@ namespace NationalInstruments.Skyline.TagIngestion
 
             // The type check comes before any flag handling, so an undefined type fails even when
             // the type is not being changed.
-            if(newTag.Type == DataType.Undefined) {
+            if(newTag.Type == DataType.None) {
                 return new Error(TagErrorCodes.InvalidTagType);
             }
 

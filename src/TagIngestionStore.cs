@@ -8,7 +8,6 @@ using NationalInstruments.Skyline.MessageBus;
 using NationalInstruments.Skyline.MessageBus.Auth;
 using NationalInstruments.Skyline.MessageBus.Interfaces;
 using NationalInstruments.Skyline.SkylineMessageLibrary.TagMessageObjects;
-using NationalInstruments.Skyline.SkylineUtilities;
 using NationalInstruments.Skyline.SkylineMessageLibrary.TagIngestionMessages;
 using StackExchange.Redis;
 

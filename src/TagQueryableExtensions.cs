@@ -4,7 +4,6 @@ using System.Linq.Dynamic.Core;
 using System.Linq.Dynamic.Core.Exceptions;
 using System.Linq.Expressions;
 using NationalInstruments.Skyline.SkylineMessageLibrary.TagMessageObjects;
-using NationalInstruments.Skyline.SkylineUtilities;
 
 namespace NationalInstruments.Skyline.TagIngestion
 {

@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using NationalInstruments.MessageBus;
 using NationalInstruments.Skyline.MessageBus;
 using NationalInstruments.Skyline.MessageBus.Auth;
 using NationalInstruments.Skyline.MessageBus.Errors;
@@ -194,7 +193,7 @@ namespace NationalInstruments.Skyline.TagIngestion
                 return new Error(TagErrorCodes.TagPathCannotContainAWildcard);
             }
 
-            if (tag.Type == DataType.Invalid)
+            if (tag.Type == DataType.None)
             {
                 return new Error(TagErrorCodes.InvalidTagType);
             }
@@ -239,7 +238,7 @@ namespace NationalInstruments.Skyline.TagIngestion
         public static bool GetCollectAggregates(DataType type)
         {
             // String tags never collect aggregates; every other type does.
-            if (type == DataType.StringType)
+            if (type == DataType.String)
             {
                 return false;
             }

@@ -82,17 +82,17 @@ namespace NationalInstruments.Skyline.TagIngestion.HttpRequestObjects
                 // fields can be told apart from cleared ones during a merge.
                 if (tag.Keywords != null)
                 {
-                    partialTag.Changes |= TagFields.Keywords;
+                    partialTag.Changes |= TagFields.UpdateKeywords;
                 }
 
                 if (tag.Properties != null)
                 {
-                    partialTag.Changes |= TagFields.Properties;
+                    partialTag.Changes |= TagFields.UpdateProperties;
                 }
 
                 if (tag.CollectAggregates != null)
                 {
-                    partialTag.Changes |= TagFields.CollectAggregates;
+                    partialTag.Changes |= TagFields.UpdateCollectAggregates;
                 }
 
                 partialTag.Tag = new Tag
