@@ -2,10 +2,11 @@
 # Starts the Redis the services use, on 127.0.0.1: a cluster of one master on port 6378 that holds
 # every slot and one replica on port 6377. The services read values that may be stale from a
 # replica (CommandFlags.DemandReplica), so a replica must be there. Safe to run again.
+# REDIS_PORT and REDIS_REPLICA_PORT choose other ports (the tests read TAG_REDIS_PORT).
 set -euo pipefail
-dir=${REDIS_DIR:-/tmp/tag-redis}
-master=6378
-replica=6377
+master=${REDIS_PORT:-6378}
+replica=${REDIS_REPLICA_PORT:-6377}
+dir=${REDIS_DIR:-/tmp/tag-redis-$master}
 mkdir -p "$dir"
 
 for port in $master $replica; do
