@@ -71,6 +71,7 @@ namespace TagServiceHost
                 try
                 {
                     host._services.Add(new TimerService(host.ShutdownEvent));
+                    host._services.Add(new TagSubscriptionService(host.ShutdownEvent));
                     var container = new CompositionContainer(new AssemblyCatalog(typeof(TagHttpService).Assembly));
                     container.ComposeExportedValue(host.ShutdownEvent);
                     var exports = container.GetExports<ManagedServiceBase, IDictionary<string, object>>().ToList();
