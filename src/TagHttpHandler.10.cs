@@ -234,6 +234,11 @@ namespace NationalInstruments.Skyline.TagIngestion
                 return HttpUtility.CreateHttpResponse(request, new Error(WebServicesErrorCodes.MalformedJsonRequestBody));
             }
 
+            if (tagSubscriptionCommunicatorGetUpdatesRequestBody == null)
+            {
+                return HttpUtility.CreateHttpResponse(request, new Error(WebServicesErrorCodes.MalformedJsonRequestBody));
+            }
+
             var callback = new TagSubscriptionCommunicatorGetUpdatesRequest(tagSubscriptionCommunicatorGetUpdatesRequestBody.SubscriptionIds);
             // The caller's API key is forwarded so that the subscription component authorizes the
             // request as the original caller.
