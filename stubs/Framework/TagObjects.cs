@@ -150,7 +150,7 @@ namespace NationalInstruments.Skyline.SkylineMessageLibrary.TagMessageObjects
             {
                 throw new NotSupportedException("A value needs a type.");
             }
-            if (value is string text)
+            if (value is string text && type != DataType.String)
             {
                 return TryParse(type, text, out var parsed) ? Format(type, parsed) : throw new InvalidOperationException($"'{text}' is not a {type} value.");
             }
@@ -161,6 +161,7 @@ namespace NationalInstruments.Skyline.SkylineMessageLibrary.TagMessageObjects
                 ulong u when type == DataType.UInt64 => u.ToString(CultureInfo.InvariantCulture),
                 bool b when type == DataType.Boolean => b ? "true" : "false",
                 DateTime t when type == DataType.DateTime => t.ToString("o", CultureInfo.InvariantCulture),
+                string s when type == DataType.String => s,
                 _ => throw new InvalidOperationException($"'{value}' is not a {type} value."),
             };
         }
