@@ -43,7 +43,7 @@ namespace NationalInstruments.Skyline.TagIngestion.HttpRequestObjects
         /// Gets or sets the amount of tags to take for the query.
         /// </summary>
         [DefaultValue(100000)]
-        [JsonProperty("take", DefaultValueHandling = DefaultValueHandling.Ignore)]
+        [JsonProperty("take", DefaultValueHandling = DefaultValueHandling.IgnoreAndPopulate)]
         public int Take { get; set; }
     }
 }
