@@ -150,12 +150,13 @@ namespace NationalInstruments.Skyline.SkylineMessageLibrary.TagMessageObjects
             {
                 throw new NotSupportedException("A value needs a type.");
             }
-            if (value is string text)
+            if (value is string text && type != DataType.String)
             {
                 return TryParse(type, text, out var parsed) ? Format(type, parsed) : throw new InvalidOperationException($"'{text}' is not a {type} value.");
             }
             return value switch
             {
+                string s when type == DataType.String => s,
                 double d when type == DataType.Double => d.ToString("R", CultureInfo.InvariantCulture),
                 int i when type == DataType.Int => i.ToString(CultureInfo.InvariantCulture),
                 ulong u when type == DataType.UInt64 => u.ToString(CultureInfo.InvariantCulture),
