@@ -156,6 +156,7 @@ namespace NationalInstruments.Skyline.SkylineMessageLibrary.TagMessageObjects
             }
             return value switch
             {
+                string s when type == DataType.String => s,
                 double d when type == DataType.Double => d.ToString("R", CultureInfo.InvariantCulture),
                 int i when type == DataType.Int => i.ToString(CultureInfo.InvariantCulture),
                 ulong u when type == DataType.UInt64 => u.ToString(CultureInfo.InvariantCulture),
