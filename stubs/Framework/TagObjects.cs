@@ -162,7 +162,6 @@ namespace NationalInstruments.Skyline.SkylineMessageLibrary.TagMessageObjects
                 ulong u when type == DataType.UInt64 => u.ToString(CultureInfo.InvariantCulture),
                 bool b when type == DataType.Boolean => b ? "true" : "false",
                 DateTime t when type == DataType.DateTime => t.ToString("o", CultureInfo.InvariantCulture),
-                string s when type == DataType.String => s,
                 _ => throw new InvalidOperationException($"'{value}' is not a {type} value."),
             };
         }
