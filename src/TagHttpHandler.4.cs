@@ -349,7 +349,6 @@ namespace NationalInstruments.Skyline.TagIngestion
                         // Any other parameter name is rejected rather than ignored.
                         return new Error(WebServicesErrorCodes.UnknownQueryParameter, key);
                 }
-                return null;
             }
             return null;
         }
