@@ -416,9 +416,8 @@ namespace NationalInstruments.Skyline.TagIngestion
                 return new Error(TagErrorCodes.InvalidTagType);
             }
 
-            // A change in the aggregates setting alone forces a full write of newTag and an
-            // aggregate reset. Property and keyword differences are then not examined, so their
-            // stale index entries are not removed.
+            // A change in the aggregates setting forces a full write of newTag and an aggregate
+            // reset.
             if (oldTag.CollectAggregates != newTag.CollectAggregates)
             {
                 persistTag = true;
@@ -427,10 +426,9 @@ namespace NationalInstruments.Skyline.TagIngestion
 
             List<KeyValuePair<string, string>> removedProperties = null;
 
-            // Properties are compared only when nothing has required a write yet. newTag is
-            // written as a whole, so the comparison only decides whether to write and which index
-            // entries go stale.
-            if (!persistTag && newTag.Properties != null)
+            // newTag is written as a whole, so the comparison only decides whether to write and
+            // which index entries go stale.
+            if (newTag.Properties != null)
             {
                 if (oldTag.Properties == null)
                 {
@@ -447,7 +445,7 @@ namespace NationalInstruments.Skyline.TagIngestion
 
                     // Old entries whose value changed, or whose key is gone, are collected so
                     // their property index sets no longer list this path. Reserved keys that are
-                    // simply absent are kept.
+                    // simply absent are copied into newTag, so they survive the full write.
                     foreach (var entry in oldTag.Properties)
                     {
                         if (newTag.Properties.TryGetValue(entry.Key, out var newValue))
@@ -461,6 +459,8 @@ namespace NationalInstruments.Skyline.TagIngestion
                         {
                             if (!ReservedProperties.Contains(entry.Key)) {
                                 removedProperties.Add(entry);
+                            } else {
+                                newTag.Properties.Add(entry.Key, entry.Value);
                             }
                         }
                     }
@@ -469,7 +469,7 @@ namespace NationalInstruments.Skyline.TagIngestion
 
             List<string> removedKeywords = null;
 
-            if (!persistTag && newTag.Keywords != null)
+            if (newTag.Keywords != null)
             {
                 if (oldTag.Keywords == null)
                 {
