@@ -1,11 +1,15 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using NationalInstruments.Skyline.MessageBus;
+using NationalInstruments.Skyline.SkylineMessageLibrary.ConfigurationMessages;
 using Newtonsoft.Json.Linq;
 using StackExchange.Redis;
 using TagServiceHost;
@@ -124,5 +128,43 @@ namespace TagService.Tests
 
         /// <summary>The name of the error an error response carries.</summary>
         public static string ErrorName(string body) => (string)JObject.Parse(body)["error"]?["name"];
+    }
+
+    /// <summary>A service on the host's bus that only collects the broadcasts of the given types.</summary>
+    public sealed class BroadcastProbe : ManagedServiceBase
+    {
+        private readonly ConcurrentQueue<GenericMessage> _received = new ConcurrentQueue<GenericMessage>();
+
+        private BroadcastProbe(Type[] types)
+            : base(new ManagedServiceBuilder("TestProbe") { NoConfigurationRequest = true }, new ManualResetEvent(false))
+        {
+            foreach (var type in types)
+            {
+                RegisterBroadcastSubscriberCallback(type, _received.Enqueue);
+            }
+            Initialize();
+        }
+
+        public static BroadcastProbe Start(MessageBroker broker, params Type[] types)
+        {
+            MessageBroker.Current = broker;
+            try
+            {
+                return new BroadcastProbe(types);
+            }
+            finally
+            {
+                MessageBroker.Current = null;
+            }
+        }
+
+        public T WaitFor<T>(Func<T, bool> match) where T : GenericMessage
+        {
+            T found = null;
+            HostFixture.WaitFor(() => (found = _received.OfType<T>().FirstOrDefault(match)) != null, TimeSpan.FromSeconds(10));
+            return found;
+        }
+
+        protected override Error TrySetConfiguration(List<SectionKeyValues> sections) => null;
     }
 }

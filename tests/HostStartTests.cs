@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Net;
 using Newtonsoft.Json.Linq;
-using TagServiceHost;
 using Xunit;
 
 namespace TagService.Tests

@@ -1,11 +1,8 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using System.Threading;
 using NationalInstruments.Skyline.MessageBus;
-using NationalInstruments.Skyline.SkylineMessageLibrary.ConfigurationMessages;
 using NationalInstruments.Skyline.SkylineMessageLibrary.TagInfoMessages;
 using NationalInstruments.Skyline.SkylineMessageLibrary.TagMessageObjects;
 using Newtonsoft.Json;
@@ -310,15 +307,15 @@ namespace TagService.Tests
         [Fact]
         public void BusCreateAndDeleteReachTheBroadcastSubscribers()
         {
-            using var listener = Listener.Start(_fixture.Host.Broker);
+            using var listener = BroadcastProbe.Start(_fixture.Host.Broker, typeof(TagInfoTagMetadataUpdatedBroadcast), typeof(TagInfoDeletedTagsBroadcast));
             var path = P("bus");
 
             Assert.Null(Bus<GenericResponse>(new TagInfoCreateTagRoutedMessage(new Tag { Path = path, Type = DataType.Int, Keywords = new List<string> { "k" } })).Error);
             Assert.Equal(new[] { "k" }, Sorted(Get(path)["keywords"]));
             Assert.Null(Bus<GenericResponse>(new TagInfoDeleteTagsRoutedMessage(new List<string> { path }, null)).Error);
 
-            HostFixture.WaitFor(() => listener.Received.OfType<TagInfoDeletedTagsBroadcast>().Any(b => b.Paths.Contains(path) && b.Workspace == "ws-default"), Wait);
-            Assert.Contains(listener.Received.OfType<TagInfoTagMetadataUpdatedBroadcast>(), b => b.Tag.Path == path && b.Tag.Workspace == "ws-default");
+            listener.WaitFor<TagInfoDeletedTagsBroadcast>(b => b.Paths.Contains(path) && b.Workspace == "ws-default");
+            listener.WaitFor<TagInfoTagMetadataUpdatedBroadcast>(b => b.Tag.Path == path && b.Tag.Workspace == "ws-default");
         }
 
         [Theory]
@@ -405,14 +402,14 @@ namespace TagService.Tests
         [Fact]
         public void BusDeleteOfAllTagsEmptiesTheWorkspaceAndBroadcastsEveryPath()
         {
-            using var listener = Listener.Start(_fixture.Host.Broker);
+            using var listener = BroadcastProbe.Start(_fixture.Host.Broker, typeof(TagInfoTagMetadataUpdatedBroadcast), typeof(TagInfoDeletedTagsBroadcast));
             Put(P("all1"), new { type = "INT" }, "ws-lab");
             Put(P("all2"), new { type = "INT" }, "ws-lab");
 
             Assert.Null(Bus<GenericResponse>(new TagInfoDeleteTagsRoutedMessage(new List<string> { "***" }, "ws-lab")).Error);
 
             Assert.Equal(0, (int)Client.Json("GET", "nitag/v2/tags-count?workspace=ws-lab"));
-            HostFixture.WaitFor(() => listener.Received.OfType<TagInfoDeletedTagsBroadcast>().Any(b => b.Workspace == "ws-lab" && b.Paths.Contains(P("all1")) && b.Paths.Contains(P("all2"))), Wait);
+            listener.WaitFor<TagInfoDeletedTagsBroadcast>(b => b.Workspace == "ws-lab" && b.Paths.Contains(P("all1")) && b.Paths.Contains(P("all2")));
         }
 
         [Theory]
@@ -432,35 +429,6 @@ namespace TagService.Tests
 
             Assert.Equal(total, reply.TotalCount);
             Assert.Equal(expected.Select(P), reply.Tags.Select(t => t.Path));
-        }
-
-        /// <summary>A service on the host's bus that keeps the tag broadcasts it receives.</summary>
-        private sealed class Listener : ManagedServiceBase
-        {
-            private Listener()
-                : base(new ManagedServiceBuilder("TestListener") { NoConfigurationRequest = true }, new ManualResetEvent(false))
-            {
-                RegisterBroadcastSubscriberCallback(typeof(TagInfoTagMetadataUpdatedBroadcast), Received.Enqueue);
-                RegisterBroadcastSubscriberCallback(typeof(TagInfoDeletedTagsBroadcast), Received.Enqueue);
-                Initialize();
-            }
-
-            public ConcurrentQueue<GenericMessage> Received { get; } = new ConcurrentQueue<GenericMessage>();
-
-            public static Listener Start(MessageBroker broker)
-            {
-                MessageBroker.Current = broker;
-                try
-                {
-                    return new Listener();
-                }
-                finally
-                {
-                    MessageBroker.Current = null;
-                }
-            }
-
-            protected override Error TrySetConfiguration(List<SectionKeyValues> sections) => null;
         }
     }
 }

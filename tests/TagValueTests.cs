@@ -6,7 +6,6 @@ using System.Net;
 using System.Threading;
 using NationalInstruments.Skyline.MessageBus;
 using NationalInstruments.Skyline.MessageBus.Interfaces;
-using NationalInstruments.Skyline.SkylineMessageLibrary.ConfigurationMessages;
 using NationalInstruments.Skyline.SkylineMessageLibrary.TagCurrentValueMessages;
 using NationalInstruments.Skyline.SkylineMessageLibrary.TagIngestionMessages;
 using NationalInstruments.Skyline.SkylineMessageLibrary.TagMessageObjects;
@@ -450,44 +449,6 @@ namespace TagService.Tests
             public void PublishRouted(GenericMessage message) => throw new NotSupportedException();
 
             public void PublishRouted(GenericMessage message, bool persistent) => throw new NotSupportedException();
-        }
-
-        /// <summary>A service on the host's bus that only collects the broadcasts of the given types.</summary>
-        private sealed class BroadcastProbe : ManagedServiceBase
-        {
-            private readonly ConcurrentQueue<GenericMessage> _received = new ConcurrentQueue<GenericMessage>();
-
-            private BroadcastProbe(Type[] types)
-                : base(new ManagedServiceBuilder("TestProbe") { NoConfigurationRequest = true }, new ManualResetEvent(false))
-            {
-                foreach (var type in types)
-                {
-                    RegisterBroadcastSubscriberCallback(type, _received.Enqueue);
-                }
-                Initialize();
-            }
-
-            public static BroadcastProbe Start(MessageBroker broker, params Type[] types)
-            {
-                MessageBroker.Current = broker;
-                try
-                {
-                    return new BroadcastProbe(types);
-                }
-                finally
-                {
-                    MessageBroker.Current = null;
-                }
-            }
-
-            public T WaitFor<T>(Func<T, bool> match) where T : GenericMessage
-            {
-                T found = null;
-                HostFixture.WaitFor(() => (found = _received.OfType<T>().FirstOrDefault(match)) != null, Timeout);
-                return found;
-            }
-
-            protected override Error TrySetConfiguration(List<SectionKeyValues> sections) => null;
         }
     }
 }
