@@ -903,7 +903,7 @@ namespace NationalInstruments.Skyline.TagIngestion
         /// <param name="redisDb">The redis database state.</param>
         /// <param name="throttlingLimit">Throttling limit.</param>
         /// <param name="numValuesToWrite">The number of values to write.</param>
-        /// <returns>True if the values can be written.</returns>
+        /// <returns>True if the write must be throttled.</returns>
         [SuppressMessage("Globalization", "CA1305:Specify IFormatProvider", Justification = "Suppressed to enable code analysis ruleset.  Evaluate and potentially fix.")]
         [SuppressMessage("Usage", "VSTHRD110:Observe result of async calls", Justification = "Suppressed to enable code analysis ruleset. Evaluate and potentially fix.")]
         internal static bool ThrottleWrites(IDatabase redisDb, int throttlingLimit, int numValuesToWrite)

@@ -139,8 +139,6 @@ namespace NationalInstruments.Skyline.MessageBus.Auth
     public sealed class WorkspaceInfo
     {
         public string Id { get; set; }
-
-        public string Name { get; set; }
     }
 
     public interface IUserServicesFacade
@@ -182,8 +180,7 @@ namespace NationalInstruments.Skyline.MessageBus.Auth
                     _logger?.Error("The user service refused the API key");
                     return Task.FromException<WorkspaceInfo>(new UnauthorizedAccessException("The API key is not authorized."));
                 }
-                var id = UserDirectory.GlobalDefaultWorkspace;
-                return Task.FromResult(new WorkspaceInfo { Id = id, Name = id });
+                return Task.FromResult(new WorkspaceInfo { Id = UserDirectory.GlobalDefaultWorkspace });
             }
         }
     }

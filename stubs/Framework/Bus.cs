@@ -450,7 +450,6 @@ namespace NationalInstruments.Skyline.MessageBus
         protected ManagedServiceBase(ManagedServiceBuilder builder, ManualResetEvent shutdownEvent)
         {
             _builder = builder ?? throw new ArgumentNullException(nameof(builder));
-            ShutdownEvent = shutdownEvent;
             ServiceName = builder.ServiceName;
             TraceLogger = new ConsoleTraceLogger(ServiceName);
             MessageService = MessageBroker.Current ?? throw new InvalidOperationException("No message broker is running.");
@@ -463,11 +462,6 @@ namespace NationalInstruments.Skyline.MessageBus
 
         /// <summary>The error of the last configuration, null when it was accepted.</summary>
         public Error ConfigurationError { get; private set; }
-
-        /// <summary>The last migration status reported through <see cref="UpdateStatusOnMigration"/>.</summary>
-        public string MigrationStatus { get; private set; }
-
-        protected ManualResetEvent ShutdownEvent { get; }
 
         protected ITraceLogger TraceLogger { get; }
 
@@ -555,11 +549,7 @@ namespace NationalInstruments.Skyline.MessageBus
         /// <summary>Reports the migration's progress as this service's status.</summary>
         protected void UpdateStatusOnMigration(AsyncDataMigrationManager manager)
         {
-            manager.StatusChanged += status =>
-            {
-                MigrationStatus = status;
-                Console.Out.WriteLine($"[{ServiceName}] migration: {status}");
-            };
+            manager.StatusChanged += status => Console.Out.WriteLine($"[{ServiceName}] migration: {status}");
         }
 
         /// <summary>Stops taking messages; running callbacks finish first.</summary>
