@@ -5,7 +5,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
 using System.Threading;
 using NationalInstruments.Skyline.MessageBus;
 using NationalInstruments.Skyline.SkylineMessageLibrary.ConfigurationMessages;
@@ -15,6 +14,7 @@ using NationalInstruments.Skyline.SkylineMessageLibrary.TagIngestionMessages;
 using NationalInstruments.Skyline.SkylineMessageLibrary.TagMessageObjects;
 using NationalInstruments.Skyline.SkylineMessageLibrary.TagSubscriptionCommunicatorMessages;
 using NationalInstruments.Skyline.SkylineUtilities;
+using NationalInstruments.Skyline.TagIngestion;
 
 namespace TagServiceHost
 {
@@ -23,8 +23,6 @@ namespace TagServiceHost
     /// </summary>
     public sealed class TagSubscriptionService : ManagedServiceBase
     {
-        /// <summary>Equal (by code) to the TagHttp code the create route maps to MalformedJsonRequestBody.</summary>
-        private static readonly ErrorCode TagsListCannotBeEmpty = ErrorCode.Register("Tag", "TagsListCannotBeEmpty", "Tags list cannot be empty or null.", HttpStatusCode.BadRequest, -251926);
         private const int BusTimeout = 10000;
 
         private readonly Dictionary<string, Subscription> _subscriptions = new Dictionary<string, Subscription>();
@@ -68,7 +66,7 @@ namespace TagServiceHost
             var request = (TagSubscriptionCommunicatorSubscribeRequest)message;
             if (request.Tags == null || request.Tags.Count == 0)
             {
-                return new GenericResponse(request, new Error(TagsListCannotBeEmpty));
+                return new GenericResponse(request, new Error(TagErrorCodes.TagsListCannotBeEmptyOrNull));
             }
 
             var query = new TagInfoQueryTagsRequest(request.Tags, null, null, 0, request.Tags.Count, false, new List<string> { request.Workspace });
