@@ -70,7 +70,10 @@ namespace NationalInstruments.Skyline.TagIngestion
             {
                 // Both connection and authentication failures appear as RedisConnectionException
                 // and are reported as invalid configuration.
+                var previousRedis = _redis;
                 _redis = TagUtility.GetRedisConnection(tagSection);
+                // A configuration delivered again replaces the connection; the previous one is closed.
+                previousRedis?.Dispose();
             }
             catch (RedisConnectionException e)
             {

@@ -98,7 +98,10 @@ namespace NationalInstruments.Skyline.TagIngestion
             {
                 // A RedisConnectionException turns into an InvalidConfiguration error, not a
                 // crash; other exceptions are not caught here.
+                var previousRedis = _redis;
                 _redis = TagUtility.GetRedisConnection(tagIngestionConfig);
+                // A configuration delivered again replaces the connection; the previous one is closed.
+                previousRedis?.Dispose();
             }
             catch (RedisConnectionException e)
             {

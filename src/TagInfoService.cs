@@ -84,7 +84,10 @@ namespace NationalInstruments.Skyline.TagIngestion
             try
             {
                 // Any exception other than RedisConnectionException escapes from this method.
+                var previousRedis = _redis;
                 _redis = TagUtility.GetRedisConnection(appConfig);
+                // A configuration delivered again replaces the connection; the previous one is closed.
+                previousRedis?.Dispose();
             }
             catch (RedisConnectionException ex)
             {

@@ -82,7 +82,10 @@ namespace NationalInstruments.Skyline.TagIngestion
             {
                 // A failed Redis connection is reported as a configuration error, and the queue,
                 // broadcaster and store are not created.
+                var previousRedis = _redis;
                 _redis = TagUtility.GetRedisConnection(configuration);
+                // A configuration delivered again replaces the connection; the previous one is closed.
+                previousRedis?.Dispose();
             }
             catch (RedisConnectionException ex)
             {
