@@ -185,10 +185,11 @@ namespace NationalInstruments.Skyline.TagIngestion
                 return false;
             }
 
-            // When both sides read Properties items, both guards are required together.
+            // When both sides read Properties items, both guards are required together for "==";
+            // for "!=", either missing key satisfies the filter.
             if (leftExpression != null && rightExpression != null)
             {
-                expression = Expression.AndAlso(leftExpression, rightExpression);
+                expression = isNegative ? Expression.OrElse(leftExpression, rightExpression) : Expression.AndAlso(leftExpression, rightExpression);
             }
             else if (leftExpression != null)
             {

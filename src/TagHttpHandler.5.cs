@@ -189,7 +189,7 @@ namespace NationalInstruments.Skyline.TagIngestion
             }
             var currentValues = TagUtility.GetCurrentValues(db, tag, allowStale: true);
 
-            if (currentValues != null)
+            if (currentValues?.Current != null)
             {
                 return HttpUtility.CreateHttpResponse(request, currentValues.Current);
             }

@@ -446,6 +446,10 @@ namespace NationalInstruments.Skyline.TagIngestion
                     {
                         HttpUtility.DeserializeObject<TimestampedValue>(body)
                     };
+                if (timestampedValues.Contains(null))
+                {
+                    return HttpUtility.CreateHttpResponse(request, new Error(WebServicesErrorCodes.MalformedJsonRequestBody));
+                }
             }
             catch (JsonException ex)
             {
@@ -520,6 +524,10 @@ namespace NationalInstruments.Skyline.TagIngestion
             try
             {
                 timestampedValues = HttpUtility.DeserializeObject<List<TimestampedValue>>(body);
+                if (timestampedValues == null || timestampedValues.Contains(null))
+                {
+                    return HttpUtility.CreateHttpResponse(request, new Error(WebServicesErrorCodes.MalformedJsonRequestBody));
+                }
             }
             catch (JsonException ex)
             {

@@ -608,16 +608,16 @@ namespace NationalInstruments.Skyline.TagIngestion
                 }
                 retError = PersistTag(newTag, result);
                 if (retError != null) { return retError; }
+                _communicator.PublishBroadcast(new TagInfoTagMetadataUpdatedBroadcast(newTag));
             }
             else
             {
                 // For an existing tag, the Changes flags and merge decide which fields are taken
-                // from the request and which from the stored tag.
+                // from the request and which from the stored tag. ApplyUpdateOrReplace broadcasts
+                // only when it persisted a change.
                 retError = ApplyUpdateOrReplace(oldTag, partialTagInfo, merge, result, apiKey);
                 if (retError != null) { return retError; }
             }
-
-            _communicator.PublishBroadcast(new TagInfoTagMetadataUpdatedBroadcast(newTag));
 
             return null;
         }
