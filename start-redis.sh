@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Starts the Redis the services use, on 127.0.0.1: a cluster of one master on port 6378 that holds
-# every slot and one replica on port 6377. The services read values that may be stale from a
-# replica (CommandFlags.DemandReplica), so a replica must be there. Safe to run again.
+# every slot and one replica on port 6377. The services read values that may be stale from the
+# replica when there is one (CommandFlags.PreferReplica), else from the master. Safe to run again.
 # REDIS_PORT and REDIS_REPLICA_PORT choose other ports (the tests read TAG_REDIS_PORT).
 set -euo pipefail
 master=${REDIS_PORT:-6378}

@@ -58,7 +58,9 @@ namespace NationalInstruments.Skyline.TagIngestion
         private static bool InsertKeywordsNullCheck(MethodCallExpression node, out Expression expression)
         {
             expression = null;
-            if (!IsKeywordsMethod(node, out var member))
+            // Only boolean calls are wrapped, because AndAlso needs bool operands on both sides; a
+            // call such as Where inside a chain is guarded by the call that ends the chain.
+            if (node.Type != typeof(bool) || !IsKeywordsMethod(node, out var member))
             {
                 return false;
             }
@@ -113,6 +115,11 @@ namespace NationalInstruments.Skyline.TagIngestion
             }
 
             var callExpr = node.Arguments[0];
+            // A chain such as Where(...).Any() is followed down to the collection it starts from.
+            while (callExpr is MethodCallExpression inner && inner.Arguments.Count > 0)
+            {
+                callExpr = inner.Arguments[0];
+            }
             if (callExpr.NodeType != ExpressionType.MemberAccess)
             {
                 return false;

@@ -37,8 +37,8 @@ namespace NationalInstruments.Skyline.TagIngestion
         /// <returns>The modified expression node</returns>
         protected override Expression VisitMember(MemberExpression node)
         {
-            // node.Expression is null for static members, so a static member access throws here.
-            if (_nullableTypes.Contains(node.Expression.Type))
+            // node.Expression is null for static members, which are left as they are.
+            if (node.Expression != null && _nullableTypes.Contains(node.Expression.Type))
             {
                 // Example: with Tag in the list, tag.Path becomes tag == null ? null : tag.Path,
                 // and an int member becomes 0 instead of throwing.

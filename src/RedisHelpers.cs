@@ -62,11 +62,11 @@ namespace NationalInstruments.Skyline.TagIngestion
 
         internal static CommandFlags GetCommandFlags(bool allowStale)
         {
-            // Stale reads require a replica and fail if none is available; fresh reads use the
-            // master when it can be reached.
+            // Stale reads use a replica when one is available and the master otherwise; fresh
+            // reads use the master when it can be reached.
             if (allowStale)
             {
-                return CommandFlags.DemandReplica;
+                return CommandFlags.PreferReplica;
             }
             else
             {

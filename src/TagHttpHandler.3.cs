@@ -310,8 +310,9 @@ namespace NationalInstruments.Skyline.TagIngestion
                 {
                     tags = tags.Concat(TagUtility.QueryTags(db, out var count, searchPaths, properties, keywords, skip, take, false, w, checker));
                     totalCount = totalCount + count;
+                    // Take is reduced by the tags this workspace returned, not by its total matches.
+                    take -= Math.Max(0, Math.Min(take, count - skip));
                     skip = skip > count ? skip - count : 0;
-                    take -= count;
                     if (take <= 0) break;
                 }
             }
@@ -395,7 +396,7 @@ namespace NationalInstruments.Skyline.TagIngestion
                         skip = count; //if too high, skip as far as possible in computing a response
                     }
                 }
-                catch (Exception ex) when (ex is FormatException || ex is ArgumentNullException)
+                catch (Exception ex) when (ex is FormatException || ex is ArgumentException)
                 {
                     _logger.Log(_traceQueryErrors, "Failed to parse continuation token: {0}", ex);
                     return new Error(TagErrorCodes.InvalidContinuationToken, ex.Message);

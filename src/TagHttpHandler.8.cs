@@ -211,8 +211,11 @@ namespace NationalInstruments.Skyline.TagIngestion
             }
 
             // The stored owner is kept. A caller other than the owner can update a selection
-            // without taking it over.
-            if (!TagUtility.UpdateSelection(redisDb, newSelection.ToSelection(existingResult.Result.Owner)))
+            // without taking it over. The route's id names the selection that was checked above,
+            // so an id in the body cannot point the update at another one.
+            var updatedSelection = newSelection.ToSelection(existingResult.Result.Owner);
+            updatedSelection.Id = selectionId;
+            if (!TagUtility.UpdateSelection(redisDb, updatedSelection))
             {
                 return HttpUtility.CreateHttpResponse(request, new Error(TagErrorCodes.UpdateSelectionFailed));
             }

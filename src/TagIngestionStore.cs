@@ -364,7 +364,17 @@ namespace NationalInstruments.Skyline.TagIngestion
                     hashSet.Add(new HashEntry("Timestamp", resultTimestamp.Value));
                     hashSet.Add(new HashEntry("Current", resultCurrent.Value));
                 }
-                await redisDb.HashSetAsync(key, hashSet.ToArray()).ConfigureAwait(false);
+                // The hash is written only if no other writer changed it since it was read (each
+                // write changes the timestamp or the aggregates); otherwise the update is worked
+                // out again from the newer hash, so no writer's values are lost.
+                var transaction = redisDb.CreateTransaction();
+                transaction.AddCondition(result.Length == 0 ? Condition.KeyNotExists(key) : Condition.HashEqual(key, "Timestamp", result.First(cv => cv.Name == "Timestamp").Value));
+                transaction.AddCondition(Condition.HashEqual(key, "Aggregates", result.FirstOrDefault(cv => cv.Name == "Aggregates").Value));
+                _ = transaction.HashSetAsync(key, hashSet.ToArray());
+                if (!await transaction.ExecuteAsync().ConfigureAwait(false))
+                {
+                    return await UpdateRedisAsync(redisDb, tag, update).ConfigureAwait(false);
+                }
             }
             return updateWithAggregatesAndMetadata;
         }

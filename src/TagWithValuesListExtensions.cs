@@ -2,6 +2,7 @@ namespace NationalInstruments.Skyline.TagIngestion
 {
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using NationalInstruments.Skyline.SkylineMessageLibrary.TagMessageObjects;
 
     /// <summary>
@@ -74,9 +75,9 @@ namespace NationalInstruments.Skyline.TagIngestion
                     }
                     else if (type1.IsNumericType() && type2.IsNumericType())
                     {
-                        // A mixed Int, Double or UInt64 pair is compared as doubles. double.Parse
-                        // uses the current culture, so the parse depends on the machine locale.
-                        returnValue = double.Parse(currentValue1.Value).CompareTo(double.Parse(currentValue2.Value));
+                        // A mixed Int, Double or UInt64 pair is compared as doubles, parsed with the
+                        // invariant culture in which values are stored.
+                        returnValue = double.Parse(currentValue1.Value, CultureInfo.InvariantCulture).CompareTo(double.Parse(currentValue2.Value, CultureInfo.InvariantCulture));
                     }
                     else
                     {

@@ -78,7 +78,7 @@ namespace TagService.Tests
             Redis.Dispose();
         }
 
-        private static int FreePort()
+        public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

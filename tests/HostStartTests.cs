@@ -1,5 +1,8 @@
+using System;
+using System.Diagnostics;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -32,6 +35,38 @@ namespace TagService.Tests
             var (status, body) = new ApiClient(host.Port).Send("GET", "nitag");
             Assert.Equal(HttpStatusCode.InternalServerError, status);
             Assert.Equal("Tag.InvalidConfiguration", ApiClient.ErrorName(body));
+        }
+
+        [Fact]
+        public void ValuesAreReadFromTheMasterWhenRedisHasNoReplica()
+        {
+            var port = HostFixture.FreePort();
+            var start = new ProcessStartInfo("redis-server") { ArgumentList = { "--port", port.ToString(), "--bind", "127.0.0.1", "--save", "", "--appendonly", "no" } };
+            using var redis = Process.Start(start);
+            try
+            {
+                HostFixture.WaitFor(() =>
+                {
+                    try
+                    {
+                        new TcpClient("127.0.0.1", port).Dispose();
+                        return true;
+                    }
+                    catch (SocketException)
+                    {
+                        return false;
+                    }
+                }, TimeSpan.FromSeconds(10));
+                using var host = HostFixture.StartHost(port, "-th", "-tinf", "-ti", "-tcv");
+                var client = new ApiClient(host.Port);
+                client.Json("POST", "nitag/v2/tags", body: "{\"path\":\"single\",\"type\":\"INT\"}", expected: HttpStatusCode.Created);
+                client.Json("PUT", "nitag/v2/tags/single/values/current", body: "{\"value\":{\"type\":\"INT\",\"value\":\"7\"}}", expected: HttpStatusCode.Accepted);
+                HostFixture.WaitFor(() => client.Send("GET", "nitag/v2/tags/single/values/current/value").Body == "{\"type\":\"Int\",\"value\":\"7\"}", TimeSpan.FromSeconds(10));
+            }
+            finally
+            {
+                redis.Kill();
+            }
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using Newtonsoft.Json;
@@ -83,6 +84,7 @@ namespace TagService.Tests
         [InlineData("keywords.Contains(\"k\")", "a.count a.temp b.when")]
         [InlineData("!keywords.Contains(\"k\")", "a.name b.big b.empty b.ok")]
         [InlineData("keywords.Contains(\"k\") == true", "a.count a.temp b.when")]
+        [InlineData("keywords.Where(it == \"k\").Any()", "a.count a.temp b.when")]
         [InlineData("properties[\"site\"] == \"a\"", "a.temp b.ok")]
         [InlineData("properties[\"site\"] != \"a\"", "a.count a.name b.big b.empty b.when")]
         [InlineData("\"b\" == properties[\"site\"]", "a.count")]
@@ -115,6 +117,24 @@ namespace TagService.Tests
             var answer = Query(new { filter = $"path == \"{P}.b.*\"", projection = "new(tag.path as path, current.value.value as value)", take = 2 });
             var expected = JArray.Parse($"[{{\"path\":\"{P}.b.big\",\"value\":\"100\"}},{{\"path\":\"{P}.b.empty\",\"value\":null}}]");
             Assert.True(JToken.DeepEquals(expected, answer["tags"]), answer.ToString());
+
+            answer = Query(new { filter = $"path == \"{P}.b.big\"", projection = "new(tag.path as path, DateTime.MinValue as since)" });
+            Assert.Equal(DateTime.MinValue, (DateTime)answer["tags"][0]["since"]);
+        }
+
+        [Fact]
+        public void ValueOrderComparesMixedNumbersWhateverTheServersCulture()
+        {
+            var culture = CultureInfo.DefaultThreadCurrentCulture;
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal("a.count a.temp b.big", Names(Query(new { filter = $"path == \"{P}.a.temp\" || path == \"{P}.a.count\" || path == \"{P}.b.big\"", orderBy = "VALUE" })));
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = culture;
+            }
         }
 
         [Theory]

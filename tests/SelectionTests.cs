@@ -175,6 +175,21 @@ namespace TagService.Tests
             Assert.Equal("y", (string)Client.Json("GET", $"{Selections}/{id}", "operator-key")["searchPaths"][0]);
         }
 
+        [Fact]
+        public void UpdateActsOnTheSelectionOfTheRouteWhateverIdTheBodyCarries()
+        {
+            var own = NewId();
+            var other = NewId();
+            Create(own, "\"x\"", apiKey: "operator-key");
+            Create(other, "\"x\"");
+
+            Client.Json("PUT", $"{Selections}/{own}", "operator-key", $"{{\"id\":\"{other}\",\"searchPaths\":[\"y\"]}}");
+            Assert.Equal("y", (string)Client.Json("GET", $"{Selections}/{own}", "operator-key")["searchPaths"][0]);
+            // The owner is shown only to callers other than the owner, so null means alice kept it.
+            var untouched = Client.Json("GET", $"{Selections}/{other}");
+            Assert.Equal(("x", (string)null), ((string)untouched["searchPaths"][0], (string)untouched["owner"]));
+        }
+
         [Theory]
         [InlineData("ws-default", HttpStatusCode.OK)]
         [InlineData("ws-lab", HttpStatusCode.Unauthorized)]

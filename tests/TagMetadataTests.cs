@@ -239,6 +239,7 @@ namespace TagService.Tests
             Assert.Equal(new[] { P("l1"), P("l3") }, Paths(Client.Json("GET", $"nitag/v2/tags?path={P("l1")},{P("l2")},{P("l3")}&keywords=odd&properties=n=1")));
             Assert.Equal(5, (int)Client.Json("GET", $"nitag/v2/tags?path={_id}.*&workspace=ws-default,ws-lab")["totalCount"]);
             Assert.Equal(new[] { P("l5") }, Paths(Client.Json("GET", $"nitag/v2/tags?path={_id}.*&workspace=*&skip=4")));
+            Assert.Equal(new[] { P("l4"), P("l5") }, Paths(Client.Json("GET", $"nitag/v2/tags?path={_id}.*&workspace=ws-default,ws-lab&skip=3&take=2")));
         }
 
         [Theory]

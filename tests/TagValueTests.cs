@@ -74,6 +74,17 @@ namespace TagService.Tests
             Assert.Equal("1", (string)values["aggregate"]["minimum"]);
         }
 
+        [Fact]
+        public void RepeatedPathInOneBatchCountsEveryValue()
+        {
+            var path = NewTag("DOUBLE");
+            var updates = Enumerable.Range(1, 20).Select(i => $"{{\"path\":\"{path}\",\"updates\":[{Value("DOUBLE", i.ToString(), i)}]}}");
+            Client.Json("POST", "nitag/v2/update-current-values", expected: HttpStatusCode.Accepted, body: $"[{string.Join(",", updates)}]");
+
+            var values = WaitForValues(path, v => (int)v["aggregate"]["count"] == 20);
+            Assert.Equal("20", (string)values["value"]["value"]["value"]);
+        }
+
         [Theory]
         [InlineData("INT:5")]
         [InlineData("DOUBLE:abc")]
