@@ -195,6 +195,10 @@ namespace NationalInstruments.Skyline.TagIngestion
             try
             {
                 updates = HttpUtility.DeserializeObject<List<Update>>(requestBody);
+                if (updates == null || updates.Contains(null))
+                {
+                    return HttpUtility.CreateHttpResponse(request, new Error(WebServicesErrorCodes.MalformedJsonRequestBody));
+                }
             }
             catch (JsonException ex)
             {
@@ -202,7 +206,7 @@ namespace NationalInstruments.Skyline.TagIngestion
                 return HttpUtility.CreateHttpResponse(request, new Error(WebServicesErrorCodes.MalformedJsonRequestBody));
             }
 
-            if (TagUtility.ThrottleWrites(_redis.GetDatabase(), _throttlingLimit, updates.Sum(update => update.Updates.Count)))
+            if (TagUtility.ThrottleWrites(_redis.GetDatabase(), _throttlingLimit, updates.Sum(update => update.Updates?.Count ?? 0)))
             {
                 return HttpUtility.CreateHttpResponse(request, new Error(TagErrorCodes.TagValueWriteThrottling));
             }
