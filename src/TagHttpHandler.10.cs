@@ -35,7 +35,7 @@ namespace NationalInstruments.Skyline.TagIngestion
             // dropped below, so the caller still sees its alias and tag change lists.
             foreach (var subscriptionUpdate in valuesResponse.Updates)
             {
-                var httpUpdateCallback = new HttpSubscriptionUpdate()
+                var httpSubscriptionUpdate = new HttpSubscriptionUpdate()
                 {
                     SubscriptionId = subscriptionUpdate.SubscriptionId,
                     Alias = subscriptionUpdate.Alias,
@@ -62,10 +62,10 @@ namespace NationalInstruments.Skyline.TagIngestion
                         httpTagUpdate.Type = firstUpdate.Value.Type;
                         httpTagUpdate.Value = firstUpdate.Value.Value;
                         httpTagUpdate.Aggregates = firstUpdate.Aggregates;
-                        httpUpdateCallback.Updates.Add(httpTagUpdate);
+                        httpSubscriptionUpdate.Updates.Add(httpTagUpdate);
                     }
                 }
-                httpSubscriptionUpdatesResponseBody.SubscriptionUpdates.Add(httpUpdateCallback);
+                httpSubscriptionUpdatesResponseBody.SubscriptionUpdates.Add(httpSubscriptionUpdate);
             }
 
             return httpSubscriptionUpdatesResponseBody;
@@ -239,17 +239,17 @@ namespace NationalInstruments.Skyline.TagIngestion
                 return HttpUtility.CreateHttpResponse(request, new Error(WebServicesErrorCodes.MalformedJsonRequestBody));
             }
 
-            var callback = new TagSubscriptionCommunicatorGetUpdatesRequest(tagSubscriptionCommunicatorGetUpdatesRequestBody.SubscriptionIds);
+            var getUpdatesRequest = new TagSubscriptionCommunicatorGetUpdatesRequest(tagSubscriptionCommunicatorGetUpdatesRequestBody.SubscriptionIds);
             // The caller's API key is forwarded so that the subscription component authorizes the
             // request as the original caller.
-            callback.Header.ApiKey = request.Header.ApiKey;
+            getUpdatesRequest.Header.ApiKey = request.Header.ApiKey;
 
             // Increase timeout to ensure http callback comes back
-            GenericMessage tagGeneric = _communicator.PublishRequest(callback, 9999999);
+            GenericMessage response = _communicator.PublishRequest(getUpdatesRequest, 9999999);
 
             // A null reply is treated as the subscription component failing to respond, which
             // includes hitting the timeout.
-            if (tagGeneric == null)
+            if (response == null)
             {
                 return HttpUtility.CreateHttpResponse(request,
                     new Error(TagErrorCodes.TagSubscriptionServiceFailedToRespond));
@@ -257,12 +257,12 @@ namespace NationalInstruments.Skyline.TagIngestion
 
             // An error from the subscription component is passed through to the HTTP caller
             // unchanged.
-            if (tagGeneric.HasError)
+            if (response.HasError)
             {
-                return HttpUtility.CreateHttpResponse(request, tagGeneric.Error);
+                return HttpUtility.CreateHttpResponse(request, response.Error);
             }
 
-            var subscriptionUpdates = tagGeneric.ToTagSubscriptionCommunicatorGetUpdatesResponse();
+            var subscriptionUpdates = response.ToTagSubscriptionCommunicatorGetUpdatesResponse();
 
             var responseBody = CreateHttpSubscriptionUpdatesResponseBody(subscriptionUpdates);
 

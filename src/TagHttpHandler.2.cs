@@ -34,7 +34,7 @@ namespace NationalInstruments.Skyline.TagIngestion
 			// This is the cap on how many tags one TagGet request may return. The value is kept as
 			// given, including zero or a negative number.
 			_throttlingLimit = throttlingLimit;
-			_httpRouter = new HttpRouter(logger, 2);
+			_httpRouter = new HttpRouter(logger, Version);
 			// The bare root and the version root are registered without permission checks, unlike
 			// the routes below.
 			_httpRouter.AddRoute(HttpMethod.GET, "nitag", HandleRoot);

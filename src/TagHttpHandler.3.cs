@@ -139,11 +139,9 @@ namespace NationalInstruments.Skyline.TagIngestion
         #region Endpoint Handlers
         private HttpResponse HandleRoot(HttpRequest request, RouteMatch routeMatch)
         {
-            var version = "23.5.1.49187";
-
             var response = new RootEndpointResponse
             {
-                Version = version,
+                Version = Internal.NIAssemblyInfo.FileVersion,
                 VersionDictionary = new Dictionary<string, object>
                 {
                     ["v2"] = new V2Operations()
@@ -424,8 +422,8 @@ namespace NationalInstruments.Skyline.TagIngestion
                 return new Error(TagErrorCodes.InvalidProjection, ex.Message);
             }
             // Generate continuation token
-            var c = count - (skip + take);
-            continuationToken = take == 0 || c <= 0 ? null : Convert.ToBase64String(BitConverter.GetBytes(skip + take));
+            var remaining = count - (skip + take);
+            continuationToken = take == 0 || remaining <= 0 ? null : Convert.ToBase64String(BitConverter.GetBytes(skip + take));
             return null;
         }
         #endregion

@@ -99,15 +99,15 @@ namespace NationalInstruments.Skyline.TagIngestion
             // A null workspace in the request body will take the value from the auth result default workspace
             requestedTag.Workspace = requestedTag.Workspace ?? authResult.DefaultWorkspace?.Id;
 
-            var tagAlreadyExsits =
+            var tagAlreadyExists =
                 requestedTag.Workspace != null && TagUtility.GetTag(_redis.GetDatabase(), requestedTag.Path, requestedTag.Workspace) != null;
-            var requiredPolicy = tagAlreadyExsits ? "tag:UpdateTagMetadata" : "tag:CreateTagMetadata";
+            var requiredPolicy = tagAlreadyExists ? "tag:UpdateTagMetadata" : "tag:CreateTagMetadata";
             if (requestedTag.Workspace == null  || !PolicyEvaluator.IsAllowed(new ResourceId(requestedTag.Path, requestedTag.Workspace),  requiredPolicy, authResult.Policies))
             {
                 return HttpUtility.CreateHttpResponse(request, new Error(WebServicesErrorCodes.Unauthorized));
             }
 
-            return PublishCreate(request, requestedTag, tagAlreadyExsits ? HttpStatusCode.NoContent : HttpStatusCode.Created);
+            return PublishCreate(request, requestedTag, tagAlreadyExists ? HttpStatusCode.NoContent : HttpStatusCode.Created);
         }
 
         /// <summary>
@@ -290,9 +290,9 @@ namespace NationalInstruments.Skyline.TagIngestion
             requestedTag.Path = requestedTag.Path ?? tagPath;
             requestedTag.Workspace = requestedTag.Workspace ?? workspace;
 
-            bool tagAlreadyExsits = TagUtility.GetTag(_redis.GetDatabase(), requestedTag.Path, requestedTag.Workspace) != null;
+            bool tagAlreadyExists = TagUtility.GetTag(_redis.GetDatabase(), requestedTag.Path, requestedTag.Workspace) != null;
 
-            return PublishCreate(request, requestedTag, tagAlreadyExsits ? HttpStatusCode.NoContent : HttpStatusCode.Created);
+            return PublishCreate(request, requestedTag, tagAlreadyExists ? HttpStatusCode.NoContent : HttpStatusCode.Created);
         }
 
         /// <summary>

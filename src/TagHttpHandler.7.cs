@@ -52,9 +52,9 @@ namespace NationalInstruments.Skyline.TagIngestion
 
             // A format query that yields a response short-circuits before the selection is looked
             // up, so that path neither checks the selection nor refreshes its expiration.
-            var func = HandleQueryForGetTagDetailsRequest(routeMatch, out var queryFormat);
-            if (func != null)
-                return HttpUtility.CreateHttpResponse(request, func);
+            var error = HandleQueryForGetTagDetailsRequest(routeMatch, out var queryFormat);
+            if (error != null)
+                return HttpUtility.CreateHttpResponse(request, error);
 
             var selectionResult = TagUtility.GetSelection(redisDb, id, request.AuthResult);
             if (selectionResult.HasError)

@@ -113,10 +113,10 @@ namespace NationalInstruments.Skyline.TagIngestion
         private HttpResponse HandleSelectionsGet(HttpRequest request, RouteMatch routeMatch, AuthResult result)
         {
             var manageChecker = new ResourceChecker("tag-selection:Manage", result.Policies);
-            var templates = TagUtility.GetSelections(_redis.GetDatabase(), result.User.Id, manageChecker)
+            var selections = TagUtility.GetSelections(_redis.GetDatabase(), result.User.Id, manageChecker)
                 .Select(s => new HttpSelection(s, manageChecker.AnyAllowed));
 
-            return HttpUtility.CreateHttpResponse(request, templates);
+            return HttpUtility.CreateHttpResponse(request, selections);
         }
 
         private HttpResponse HandleSelectionCreate(HttpRequest request, RouteMatch routeMatch, AuthResult result)

@@ -80,7 +80,7 @@ namespace NationalInstruments.Skyline.TagIngestion
                 // authorizes the request as the caller rather than as this service.
                 requestMessage.Header.ApiKey = request.Header.ApiKey;
 
-                GenericResponse response = (GenericResponse) _communicator.PublishRequest(requestMessage);
+                GenericResponse response = _communicator.PublishRequest(requestMessage);
 
                 if (response == null)
                 {
@@ -278,9 +278,9 @@ namespace NationalInstruments.Skyline.TagIngestion
         private HttpResponse HandleGetSubscription(HttpRequest request, RouteMatch routeMatch, AuthResult authResult)
         {
             // Request the subscription from the subscription communicator.
-            TagSubscriptionCommunicatorGetSubscriptionRequest getSubscriptionsRequest = new TagSubscriptionCommunicatorGetSubscriptionRequest(routeMatch.UriTemplateMatch.BoundVariables["id"]);
-            getSubscriptionsRequest.Header.ApiKey = request.Header.ApiKey;
-            GenericMessage response = _communicator.PublishRequest(getSubscriptionsRequest, 9999999);
+            TagSubscriptionCommunicatorGetSubscriptionRequest getSubscriptionRequest = new TagSubscriptionCommunicatorGetSubscriptionRequest(routeMatch.UriTemplateMatch.BoundVariables["id"]);
+            getSubscriptionRequest.Header.ApiKey = request.Header.ApiKey;
+            GenericMessage response = _communicator.PublishRequest(getSubscriptionRequest, 9999999);
 
             // If we get no response, return internal service error.
             if (response == null)
@@ -399,10 +399,10 @@ namespace NationalInstruments.Skyline.TagIngestion
             string subscriptionId = routeMatch.UriTemplateMatch.BoundVariables["id"];
 
             // Fulfill the request.
-            TagSubscriptionCommunicatorSubscriptionHeartbeatRequest subscriptionHeatbeatRequest = new TagSubscriptionCommunicatorSubscriptionHeartbeatRequest(new List<string> { subscriptionId });
-            subscriptionHeatbeatRequest.Header.ApiKey = request.Header.ApiKey;
+            TagSubscriptionCommunicatorSubscriptionHeartbeatRequest subscriptionHeartbeatRequest = new TagSubscriptionCommunicatorSubscriptionHeartbeatRequest(new List<string> { subscriptionId });
+            subscriptionHeartbeatRequest.Header.ApiKey = request.Header.ApiKey;
 
-            GenericMessage response = _communicator.PublishRequest(subscriptionHeatbeatRequest, 9999999);
+            GenericMessage response = _communicator.PublishRequest(subscriptionHeartbeatRequest, 9999999);
 
             if (response == null)
             {
