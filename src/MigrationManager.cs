@@ -153,7 +153,7 @@ namespace NationalInstruments.Skyline.TagIngestion
         /// </summary>
         private static HashSet<string> GetAllTags0(IDatabase redisDb)
         {
-            HashSet<string> PathBehavior = new HashSet<string>();
+            HashSet<string> paths = new HashSet<string>();
 
             string path_set_key = GetPathSetKey0();
 
@@ -161,10 +161,10 @@ namespace NationalInstruments.Skyline.TagIngestion
             foreach (var value in redisDb.SetScan(path_set_key, pageSize: 1000, flags: CommandFlags.PreferMaster))
             {
                 string path = (string) value;
-                PathBehavior.Add(path);
+                paths.Add(path);
             }
 
-            return PathBehavior;
+            return paths;
         }
 
         /// <summary>

@@ -86,13 +86,13 @@ namespace NationalInstruments.Skyline.TagIngestion
 
             var database = _redis.GetDatabase();
             var resetPaths = new List<string>();
-            foreach (var tag in request.Paths)
+            foreach (var path in request.Paths)
             {
                 // Paths the caller may not update, and unknown tags or tags without aggregates,
                 // are skipped silently; the method still returns null.
-                if (checkerResult.Result.IsAllowed(tag, workspace))
+                if (checkerResult.Result.IsAllowed(path, workspace))
                 {
-                    var tagConfig = TagUtility.GetTag(database, tag, workspace);
+                    var tagConfig = TagUtility.GetTag(database, path, workspace);
                     if (tagConfig != null && tagConfig.CollectAggregates)
                     {
                         TagUtility.ResetAggregates(database, tagConfig);

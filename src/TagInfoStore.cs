@@ -117,14 +117,14 @@ namespace NationalInstruments.Skyline.TagIngestion
         {
             // Authorization is resolved once for the whole batch. Each tag is then checked against
             // the resulting checker by path and workspace.
-            var resultTuple = LazyResourceChecker.FromAuthResult(request.AuthResult);
-            if (resultTuple.HasError)
+            var checkerResult = LazyResourceChecker.FromAuthResult(request.AuthResult);
+            if (checkerResult.HasError)
             {
                 return new ErrorEntry
                 {
-                    Name = resultTuple.Error.Name,
-                    Message = resultTuple.Error.Info,
-                    Args = resultTuple.Error.Args
+                    Name = checkerResult.Error.Name,
+                    Message = checkerResult.Error.Info,
+                    Args = checkerResult.Error.Args
                 };
             }
             bool merge = request.Merge;
@@ -134,7 +134,7 @@ namespace NationalInstruments.Skyline.TagIngestion
             // remaining tags are still processed.
             foreach (PartialTagInfo partialTagInfo in request.Tags)
             {
-                Error error = CreateOrUpdateTag(request.AuthResult, partialTagInfo, merge, resultTuple.Result, request.Header.ApiKey);
+                Error error = CreateOrUpdateTag(request.AuthResult, partialTagInfo, merge, checkerResult.Result, request.Header.ApiKey);
                 string path = partialTagInfo.Tag.Path;
 
                 if (error != null)
@@ -280,10 +280,10 @@ namespace NationalInstruments.Skyline.TagIngestion
                 return null;
             }
 
-            var authResult = ResourceChecker.FromAuthResult(request.AuthResult, "tag:DeleteTagMetadata");
-            if (authResult.HasError)
+            var checkerResult = ResourceChecker.FromAuthResult(request.AuthResult, "tag:DeleteTagMetadata");
+            if (checkerResult.HasError)
             {
-                return authResult.Error;
+                return checkerResult.Error;
             }
 
             // Authenticate and Validate
@@ -300,7 +300,7 @@ namespace NationalInstruments.Skyline.TagIngestion
             if (request.Paths.Count == 1 && request.Paths.First() == "***")
             {
                 int count;
-                IEnumerable<Tag> tags = TagUtility.QueryTags(dbInstance, out count, new List<string> { "*" }, workspace, authResult.Result);
+                IEnumerable<Tag> tags = TagUtility.QueryTags(dbInstance, out count, new List<string> { "*" }, workspace, checkerResult.Result);
                 // The count from the query is only a capacity hint for the list.
                 var removed = new List<string>(count);
                 foreach (var tag in tags)
@@ -319,7 +319,7 @@ namespace NationalInstruments.Skyline.TagIngestion
                 {
                     // Paths the caller may not delete are skipped silently. They are left out of
                     // the broadcast and no error is returned for them.
-                    if (authResult.Result.IsAllowed(path, workspace))
+                    if (checkerResult.Result.IsAllowed(path, workspace))
                     {
                         Tag tagToBeDeleted = TagUtility.GetTag(dbInstance, path, workspace);
                         TagUtility.DeleteTag(dbInstance, tagToBeDeleted);
@@ -340,8 +340,8 @@ namespace NationalInstruments.Skyline.TagIngestion
             int tagCount;
             IEnumerable<Tag> tags;
 
-            var authResult = ResourceChecker.FromAuthResult(request.AuthResult, "tag:QueryTagValue");
-            if (authResult.HasError)
+            var checkerResult = ResourceChecker.FromAuthResult(request.AuthResult, "tag:QueryTagValue");
+            if (checkerResult.HasError)
             {
                 return new TagInfoQueryTagsResponse(request, new Error(WebServicesErrorCodes.Unauthorized));
             }
@@ -363,7 +363,7 @@ namespace NationalInstruments.Skyline.TagIngestion
 
                 foreach (var workspace in request.Workspaces)
                 {
-                    tags = tags.Concat(TagUtility.QueryTags(_redis.GetDatabase(), out var count, request.SearchPaths, request.Properties, request.Keywords, totalSkip, currentTake, request.AllowStale, workspace, authResult.Result));
+                    tags = tags.Concat(TagUtility.QueryTags(_redis.GetDatabase(), out var count, request.SearchPaths, request.Properties, request.Keywords, totalSkip, currentTake, request.AllowStale, workspace, checkerResult.Result));
                     tagCount += count;
 
                     // If this was the first iteration, we are skipping from the total number of skips. Otherwise we are skipping from where we left off from the previous iteration. 
@@ -389,7 +389,7 @@ namespace NationalInstruments.Skyline.TagIngestion
                     return new TagInfoQueryTagsResponse(request, new Error(WebServicesErrorCodes.Unauthorized));
                 }
 
-                tags = TagUtility.QueryTags(_redis.GetDatabase(), out tagCount, request.SearchPaths, request.Properties, request.Keywords, request.Skip, request.Take, request.AllowStale, workspace, authResult.Result);
+                tags = TagUtility.QueryTags(_redis.GetDatabase(), out tagCount, request.SearchPaths, request.Properties, request.Keywords, request.Skip, request.Take, request.AllowStale, workspace, checkerResult.Result);
             }
             
             // The tags are materialized here, so the concatenated per-workspace queries run before

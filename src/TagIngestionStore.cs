@@ -62,21 +62,21 @@ namespace NationalInstruments.Skyline.TagIngestion
                 _updateBroadcaster.BlockUpdateIfNeeded();
                 foreach (var update in request.Updates)
                 {
-                    foreach (var update1 in update.Updates)
+                    foreach (var timestampedValue in update.Updates)
                     {
                         // DateTime.MinValue stands for "no timestamp" and becomes the receive
                         // time; an Unspecified kind is taken as already UTC, not converted.
-                        if (update1.Timestamp == DateTime.MinValue)
+                        if (timestampedValue.Timestamp == DateTime.MinValue)
                         {
-                            update1.Timestamp = DateTime.UtcNow;
+                            timestampedValue.Timestamp = DateTime.UtcNow;
                         }
-                        else if (update1.Timestamp.Kind == DateTimeKind.Unspecified)
+                        else if (timestampedValue.Timestamp.Kind == DateTimeKind.Unspecified)
                         {
-                            update1.Timestamp = DateTime.SpecifyKind(update1.Timestamp, DateTimeKind.Utc);
+                            timestampedValue.Timestamp = DateTime.SpecifyKind(timestampedValue.Timestamp, DateTimeKind.Utc);
                         }
-                        else if (update1.Timestamp.Kind == DateTimeKind.Local)
+                        else if (timestampedValue.Timestamp.Kind == DateTimeKind.Local)
                         {
-                            update1.Timestamp = TimeZoneInfo.ConvertTimeToUtc(update1.Timestamp);
+                            timestampedValue.Timestamp = TimeZoneInfo.ConvertTimeToUtc(timestampedValue.Timestamp);
                         }
                     }
                 }
@@ -108,21 +108,20 @@ namespace NationalInstruments.Skyline.TagIngestion
         /// <returns>updates as rich objects</returns>
         private List<UpdateWithAggregatesAndMetadata> PushUpdatesToRedis(List<Update> updates, LazyResourceChecker checker, AuthResult authResult)
         {
-            List<Task<UpdateWithAggregatesAndMetadata>> tuples = new List<Task<UpdateWithAggregatesAndMetadata>>();
+            List<Task<UpdateWithAggregatesAndMetadata>> tasks = new List<Task<UpdateWithAggregatesAndMetadata>>();
 
             var db = _redis.GetDatabase();
             foreach (var u in updates)
             {
-                tuples.Add(PushUpdateToRedisAsync(u, db, checker, authResult));
+                tasks.Add(PushUpdateToRedisAsync(u, db, checker, authResult));
             }
 
-            var tasks = tuples.ToArray();
             // Blocks until every per-tag write finishes; one faulted task makes WaitAll throw an
             // AggregateException, which the OperationCanceledException handler does not catch.
-            Task.WaitAll(tasks);
+            Task.WaitAll(tasks.ToArray());
 
             // A null result means that tag was rejected and only logged.
-            return tuples.Select(t => t.Result).Where(r => r != null).ToList();
+            return tasks.Select(t => t.Result).Where(r => r != null).ToList();
         }
 
         private async Task<UpdateWithAggregatesAndMetadata> PushUpdateToRedisAsync(Update update, IDatabase db,
@@ -245,12 +244,12 @@ namespace NationalInstruments.Skyline.TagIngestion
                 Updates = new List<TimestampedValueWithAggregate>(),
                 Tag = tag,
             };
-            foreach (var update1 in update.Updates)
+            foreach (var timestampedValue in update.Updates)
             {
                 updateWithAggregatesAndMetadata.Updates.Add(new TimestampedValueWithAggregate
                 {
-                    Timestamp = update1.Timestamp,
-                    Value = update1.Value
+                    Timestamp = timestampedValue.Timestamp,
+                    Value = timestampedValue.Value
                 });
             }
             var key = RedisHelpers.GetCurrentValuesHashKey(update.Path, update.Workspace);

@@ -479,8 +479,7 @@ namespace NationalInstruments.Skyline.TagIngestion
             // The expiration key is removed first, so the selection reads as expired even if the
             // hash delete does not run.
             redisDb.KeyDelete(RedisHelpers.GetSelectionExpirationKey(id));
-            bool deleted = redisDb.HashDelete(RedisHelpers.GetSelectionHashKey(), id);
-            return deleted;
+            return redisDb.HashDelete(RedisHelpers.GetSelectionHashKey(), id);
         }
 
         /// <summary>
