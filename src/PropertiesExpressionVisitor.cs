@@ -55,14 +55,14 @@ namespace NationalInstruments.Skyline.TagIngestion
         private static bool InsertPropertiesContainsKeyCheckCall(MethodCallExpression node, out Expression expression)
         {
             expression = null;
-            if (!IsBooleanPropertiesCall(node, out var isNot))
+            if (!IsBooleanPropertiesCall(node, out var containsKeyCheck))
             {
                 return false;
             }
 
             // AndAlso short-circuits, so the item lookup is reached only after the null and
             // ContainsKey checks pass.
-            expression = Expression.AndAlso(isNot, node);
+            expression = Expression.AndAlso(containsKeyCheck, node);
 
             return true;
         }
@@ -259,13 +259,13 @@ namespace NationalInstruments.Skyline.TagIngestion
 
 
             // confirm it is a member access to properties
-            Expression callExpression = node.Object;
-            if (callExpression?.NodeType != ExpressionType.MemberAccess)
+            Expression objectExpression = node.Object;
+            if (objectExpression?.NodeType != ExpressionType.MemberAccess)
             {
                 return false;
             }
 
-            var memberAccessExpression = callExpression as MemberExpression;
+            var memberAccessExpression = objectExpression as MemberExpression;
            
             var maMember = memberAccessExpression?.Member;
 
@@ -300,10 +300,9 @@ namespace NationalInstruments.Skyline.TagIngestion
             
             // ContainsKey is resolved by name on the member's type at build time; if that type has
             // no such method, Expression.Call throws.
-            var generatedCallback = Expression.Call(member, "ContainsKey", null, constant); // generate a call to datasource.Properties.ContainsKey(constant), constant is the properties key
+            var containsKeyCall = Expression.Call(member, "ContainsKey", null, constant); // generate a call to datasource.Properties.ContainsKey(constant), constant is the properties key
 
-            var andExpression = Expression.AndAlso(nulltest, generatedCallback);
-            return andExpression;
+            return Expression.AndAlso(nulltest, containsKeyCall);
         }
         
         /// <summary>
@@ -317,11 +316,10 @@ namespace NationalInstruments.Skyline.TagIngestion
         {
             var nulltest = Expression.Equal(member, Expression.Constant(null));
 
-            var generatedCallback = Expression.Call(member, "ContainsKey", null, constant); // generate a call to datasource.Properties.ContainsKey(constant), constant is the properties key
-            var containsKeyCallback = Expression.Not(generatedCallback);
+            var containsKeyCall = Expression.Call(member, "ContainsKey", null, constant); // generate a call to datasource.Properties.ContainsKey(constant), constant is the properties key
+            var notContainsKey = Expression.Not(containsKeyCall);
 
-            var andExpression = Expression.OrElse(nulltest, containsKeyCallback);
-            return andExpression;
+            return Expression.OrElse(nulltest, notContainsKey);
         }
     }
 }

@@ -23,7 +23,7 @@ namespace NationalInstruments.Skyline.TagIngestion
 
         private static ManagedServiceBuilder GetServiceBuilder()
         {
-            var builder = new ManagedServiceBuilder(Name)
+            return new ManagedServiceBuilder(Name)
             {
                 NoConfigurationRequest = false,
                 ConfigurationSections = new List<string> { "TagIngestion" },
@@ -35,8 +35,6 @@ namespace NationalInstruments.Skyline.TagIngestion
                     },
                 },
             };
-
-            return builder;
         }
 
         /// <summary>

@@ -2,7 +2,6 @@ using CsvHelper;
 using NationalInstruments.Skyline.SkylineMessageLibrary.TagMessageObjects;
 using StackExchange.Redis;
 using System.Collections.Generic;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Globalization;

@@ -58,11 +58,10 @@ namespace NationalInstruments.Skyline.TagIngestion
         public static readonly ErrorCode TagsListCannotBeEmptyOrNull = ErrorCode.Register("Tag", "TagsListCannotBeEmpty", "Tags list cannot be empty or null.", HttpStatusCode.BadRequest, -251926);
 
         /// <summary>
-        /// Status 429 is cast from an int because HttpStatusCode has no named member for it. The
-        /// "one thousand" in the text matches the default of Throttling.ValuesPerSecond, so it goes
+        /// The "one thousand" in the text matches the default of Throttling.ValuesPerSecond, so it goes
         /// stale if that setting changes.
         /// </summary>
-        public static readonly ErrorCode TagValueWriteThrottling = ErrorCode.Register("Tag", "TagValueWriteThrottling", "Too many tag values were written in the last second. By default, one thousand tag values may be written per second. Retry your request after a short delay, or with fewer values.", ((HttpStatusCode)429), -251927);
+        public static readonly ErrorCode TagValueWriteThrottling = ErrorCode.Register("Tag", "TagValueWriteThrottling", "Too many tag values were written in the last second. By default, one thousand tag values may be written per second. Retry your request after a short delay, or with fewer values.", HttpStatusCode.TooManyRequests, -251927);
 
         /// <summary>
         /// Placeholder holds the filter text that failed to parse.

@@ -15,7 +15,7 @@ namespace NationalInstruments.Skyline.TagIngestion
     /// Manages setup and shutdown of Tag service which provides RPC and HTTP API to access tag data.
     /// </summary>
     [Export(typeof(ManagedServiceBase))]
-    [ExportMetadata("ServiceName", "TagInfo")]
+    [ExportMetadata("ServiceName", Name)]
     [ExportMetadata("Option", "-tinf")]
     public class TagInfoService : ManagedServiceBase
     {

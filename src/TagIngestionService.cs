@@ -98,8 +98,8 @@ namespace NationalInstruments.Skyline.TagIngestion
             // The queue's timer fires at most every 100 ms, so bulk broadcasts are batched to that
             // interval.
             _updateQueue = new TimedTagUpdateQueue(timer);
-            ITagUpdateBroadcaster broadcaster = _updateBroadcaster = new BulkTagUpdateBroadcaster(baseCommunicator, _updateQueue, TraceLogger);
-            _store = new TagIngestionStore(_redis, baseCommunicator, broadcaster, TraceLogger, throttlingLimit);
+            _updateBroadcaster = new BulkTagUpdateBroadcaster(baseCommunicator, _updateQueue, TraceLogger);
+            _store = new TagIngestionStore(_redis, baseCommunicator, _updateBroadcaster, TraceLogger, throttlingLimit);
 
             return null;
         }

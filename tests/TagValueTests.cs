@@ -110,7 +110,7 @@ namespace TagService.Tests
             var values = string.Join(",", Enumerable.Range(0, 1001).Select(i => Value("INT", i.ToString(), 0)));
             var (status, text) = Client.Send("POST", string.Format(url, path), body: string.Format(body, path, values));
 
-            Assert.Equal((HttpStatusCode)429, status);
+            Assert.Equal(HttpStatusCode.TooManyRequests, status);
             Assert.Equal("Tag.TagValueWriteThrottling", ApiClient.ErrorName(text));
         }
 
