@@ -181,10 +181,6 @@ namespace NationalInstruments.Skyline.MessageBus
     /// <summary>A reply; it carries the correlation of the request it answers.</summary>
     public class GenericResponse : GenericMessage
     {
-        public GenericResponse()
-        {
-        }
-
         public GenericResponse(GenericMessage request, Error error = null)
         {
             Header.CorrelationId = request?.Header.CorrelationId ?? Guid.Empty;
